@@ -1,0 +1,14 @@
+namespace HaloApp;
+
+class Driver
+{
+	/// <summary>
+	/// Builds the controller and blocks in Run until the application loop ends.
+	/// </summary>
+	static int Main(string[] args)
+	{
+		var app = new MainClass ();
+		app.Run ();
+		return 1;
+	}
+}
