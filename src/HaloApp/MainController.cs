@@ -35,7 +35,7 @@ public class MainController : NSObject
 		myMap.BatchProcess(pathToFolder, _progressBar1);
 	}
 	
-	[Export ("awakeFromNib:")]
+	[Export ("awakeFromNib")]
 	public void awakeFromNib ()
 	{
 		// Resets the grouping so a fresh nib starts with an empty outline.
