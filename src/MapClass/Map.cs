@@ -17,7 +17,7 @@ class Map
 	public string pathToFile;
 	public FileStream fs;
 	public long magic;
-	public FILE_HEADER header;
+	FILE_HEADER header;
 	public INDEX_HEADER indexheader;
 	public STRUCT_INDEX_ITEM[] tags;
 	public long bspStart;
