@@ -51,8 +51,7 @@ public static class NSBundleAppKitExtras
 			field.SetValue(source, objects[(string)e.Attribute("destination")]);
 		}
 		foreach (object created in objects.Values)
-			if (created.GetType().GetMethods().Any(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == "awakeFromNib"))
-				NSObject.send(created, "awakeFromNib");
+			NSObject.exported(created, "awakeFromNib")?.Invoke(created, null);
 		return true;
 	}
 

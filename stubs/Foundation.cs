@@ -1,5 +1,6 @@
 // Plain stand-in for Cocoa#'s Apple.Foundation, which needs macOS: the members that HaloApp calls.
 using System;
+using System.Linq;
 using System.Reflection;
 
 namespace Apple.Foundation;
@@ -23,10 +24,18 @@ public class NSObject
 	/// </summary>
 	internal static object send(object target, string selector, params object[] args)
 	{
-		foreach (MethodInfo method in target.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-			if (method.GetCustomAttribute<ExportAttribute>()?.Selector == selector)
-				return method.Invoke(target, args);
-		throw new MissingMethodException(target.GetType().Name + " does not respond to " + selector);
+		MethodInfo method = exported(target, selector)
+			?? throw new MissingMethodException(target.GetType().Name + " does not respond to " + selector);
+		return method.Invoke(target, args);
+	}
+
+	/// <summary>
+	/// The target's method marked [Export] with the selector, or null.
+	/// </summary>
+	internal static MethodInfo exported(object target, string selector)
+	{
+		return target.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+			.FirstOrDefault(method => method.GetCustomAttribute<ExportAttribute>()?.Selector == selector);
 	}
 }
 
