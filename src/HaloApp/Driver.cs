@@ -8,7 +8,6 @@ class Driver
 	static int Main(string[] args)
 	{
 		var app = new MainClass ();
-		app.Run ();
-		return 1;
+		return app.Run () ? 0 : 1;
 	}
 }

@@ -13,15 +13,16 @@ class MainClass
 	{
 	}
 	
-	public void Run ()
+	public bool Run ()
 	{
 		// Without the nib there are no menus or outlets, so the event loop is never started.
 		if (!NSBundleAppKitExtras.LoadNibNamed_owner("MainMenu.nib", NSApplication.SharedApplication))
 		{
 			Console.WriteLine("Can't Load Nib!");
-			return;
+			return false;
 		}
 		
 		NSApplication.SharedApplication.run();
+		return true;
 	}
 }

@@ -26,10 +26,12 @@ public class MainController : NSObject
 	[Export ("batchExtract:")]
 	public void batchExtract(object sender)
 	{
+		if (myMap == null) return;
 		NSOpenPanel myPanel = NSOpenPanel.OpenPanel;
 		myPanel.canChooseFiles = false;
 		myPanel.canChooseDirectories = true;
 		int result = myPanel.runModalForTypes(null);
+		if (result != 1) return;
 		string pathToFolder = myPanel.filename;
 		
 		myMap.BatchProcess(pathToFolder, _progressBar1);
@@ -47,6 +49,7 @@ public class MainController : NSObject
 	};
 	[Export ("swizzle:")]
 	public void swizzle (object sender) {
+		if (currentTag == null) return;
 		MapClass.STRUCT_INDEX_ITEM tag = currentTag.tag;
 		// Only this class carries the image list read below. Any other selection does nothing.
 		if (new string(tag.tagclass, 0, 4) == "mtib") {
@@ -55,6 +58,7 @@ public class MainController : NSObject
 				br = new BinaryReader(myMap.fs);
 			} else {
 				br = new BinaryReader (new System.IO.FileStream(myMap.pathToFile, FileMode.Open, FileAccess.ReadWrite));
+			}
 				br.BaseStream.Seek(tag.offset, 0);
 				// Moves 96 bytes (168-72) further into the entry's metadata, where the image count
 				// and the image array pointer sit.
@@ -110,8 +114,8 @@ public class MainController : NSObject
 					long cdf = br.ReadInt32 ();
 					long cdfsd = br.ReadInt32 ();
 				}
-				
-			}
+				if (myMap.fs == null)
+					br.Close();
 		}
 	}
 	/// <summary>
@@ -119,6 +123,7 @@ public class MainController : NSObject
 	/// </summary>
 	[Export ("deswizzle:")]
 	public void deswizzle (object sender) {
+		if (currentTag == null) return;
 		MapClass.STRUCT_INDEX_ITEM tag = currentTag.tag;
 		if (new string(tag.tagclass, 0, 4) == "mtib") {
 			BinaryReader br;
@@ -126,6 +131,7 @@ public class MainController : NSObject
 				br = new BinaryReader(myMap.fs);
 			} else {
 				br = new BinaryReader (new System.IO.FileStream(myMap.pathToFile, FileMode.Open, FileAccess.ReadWrite));
+			}
 				br.BaseStream.Seek(tag.offset, 0);
 				br.BaseStream.Seek(168-72, SeekOrigin.Current);
 				long imagecount = br.ReadInt32 ();
@@ -168,8 +174,8 @@ public class MainController : NSObject
 					long cdf = br.ReadInt32 ();
 					long cdfsd = br.ReadInt32 ();
 				}
-				
-			}
+				if (myMap.fs == null)
+					br.Close();
 		}
 	}
 	/// <summary>
@@ -228,17 +234,20 @@ public class MainController : NSObject
 	[Export ("addFromList:")]
 	public void addFromList(object sender)
 	{
+		if (myMap == null) return;
 		// One panel is reused: a folder is picked first, then the list file. The switches before
 		// each run decide which kind can be chosen.
 		NSOpenPanel myPanel = NSOpenPanel.OpenPanel;
 		myPanel.canChooseFiles = false;
 		myPanel.canChooseDirectories = true;
 		int result = myPanel.runModalForTypes(null);
+		if (result != 1) return;
 		string pathToFolder = myPanel.filename;
 		
 		myPanel.canChooseFiles = true;
 		myPanel.canChooseDirectories = false;
 		result = myPanel.runModalForTypes(null);
+		if (result != 1) return;
 		string pathToList = myPanel.filename;
 		
 		myMap.addTagsFromList(pathToList, pathToFolder);
@@ -248,6 +257,7 @@ public class MainController : NSObject
 	[Export ("findOnes:")]
 	public void findOnes(object sender)
 	{
+		if (myMap == null) return;
 		myMap.printTagsWithOnes();
 	}
 	
@@ -255,10 +265,12 @@ public class MainController : NSObject
 	[Export ("saveMeta:")]
 	public void saveMeta (object sender)
 	{
+		if (currentTag == null) return;
 		NSOpenPanel myPanel = NSOpenPanel.OpenPanel;
 		myPanel.canChooseFiles = false;
 		myPanel.canChooseDirectories = true;
 		int result = myPanel.runModalForTypes(null);
+		if (result != 1) return;
 		string pathToFolder = myPanel.filename;
 		
 		long bspMagic = 0;
@@ -302,12 +314,14 @@ public class MainController : NSObject
 	[Export ("injectMeta:")]
 	public void injectMeta (object sender)
 	{
+		if (currentTag == null) return;
 		NSOpenPanel myPanel = NSOpenPanel.OpenPanel;
 		
 		// Only .meta files can be chosen.
 		NSArray fileTypes = (NSArray)NSArray.ArrayWithObject(new NSString("meta"));
 		
 		int result = myPanel.runModalForTypes(fileTypes);
+		if (result != 1) return;
 		string filePath = myPanel.filename;
 		
 		myMap.injectTag(currentTag.tag, filePath, 0);
@@ -322,10 +336,13 @@ public class MainController : NSObject
 		NSArray fileTypes = (NSArray)NSArray.ArrayWithObject(new NSString("map"));
 		
 		int result = myPanel.runModalForTypes(fileTypes);
+		if (result != 1) return;
 		string filePath = myPanel.filename;
 		
-		// The grouping is rebuilt from scratch for the new map.
+		// The grouping is rebuilt from scratch for the new map, and no tag of the old one stays
+		// selected.
 		myMap = new MapClass.Map(filePath);
+		currentTag = null;
 		tagClasses = new Hashtable();
 		for (int x = 0; x < myMap.indexheader.tagcount; x++)
 		{

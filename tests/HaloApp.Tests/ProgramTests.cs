@@ -54,6 +54,19 @@ public class ProgramTests
 	}
 
 	[Fact]
+	public void actionsWithNothingChosenOrAPanelCancelledDoNothing()
+	{
+		// Before a map is open, with each panel cancelled, and after another Open Map, which leaves
+		// no tag selected.
+		string map = standard(folder());
+		string output = run("Swizzle\nDeswizzle\nExtract Meta\nInject Meta\nBatch Extract\nFind Ones\nAdd Tags From List\nOpen Map\n\nOpen Map\n" + map
+			+ "\nexpand 4\nselect 5\nExtract Meta\n\nInject Meta\n\nBatch Extract\n\nAdd Tags From List\n\nOpen Map\n" + map + "\nExtract Meta\nSwizzle\n").output;
+		Assert.DoesNotContain("Exception", output);
+		Assert.Equal(7, output.Split('\n').Count(line => line.StartsWith("Choose")));
+		Assert.EndsWith("4: weap\n", output);
+	}
+
+	[Fact]
 	public void mapRebuildShowsItsWindow()
 	{
 		Assert.EndsWith("Window shown: Map Rebuild\n", run("Map Rebuild\n").output);
