@@ -72,9 +72,9 @@ public class MainController : NSObject
 				// ints.
 				for (int x = 0; x<imagecount; x++) {
 					long metaptr = br.ReadInt32 ();
-					short unk4 = br.ReadInt16 ();
-					Console.WriteLine(unk4);
-					short unk5 = br.ReadInt16 ();
+					short width = br.ReadInt16 ();
+					Console.WriteLine(width);
+					short height = br.ReadInt16 ();
 					//index from bitmaps.map
 					short bitmapIndex = br.ReadInt16();
 					short unic = br.ReadInt16 ();
@@ -100,9 +100,9 @@ public class MainController : NSObject
 					// for writing at the same rawptr.
 					BinaryWriter bw = new BinaryWriter(new System.IO.FileStream("/Applications/Halo/Maps/bitmaps.map", FileMode.Open, FileAccess.ReadWrite), new System.Text.ASCIIEncoding());
 					bw.BaseStream.Seek(rawptr, 0);
-					// unk4 and unk5 are passed as width and height, at 16 bits per pixel. The
-					// result is as long as bChunk, so exactly rawsize bytes are overwritten.
-					byte[] newChunk = RunSwizzle(bChunk, unk4, unk5, -1, 16, SwizzleType.Swizzle);
+					// The image is taken at 16 bits per pixel. The result is as long as bChunk, so
+					// exactly rawsize bytes are overwritten.
+					byte[] newChunk = RunSwizzle(bChunk, width, height, -1, 16, SwizzleType.Swizzle);
 					writeActualBytes(bw, newChunk);
                     bw.Flush();
 					bw.Close();
@@ -139,9 +139,9 @@ public class MainController : NSObject
 				br.BaseStream.Seek(offset-myMap.magic, 0);
 				for (int x = 0; x<imagecount; x++) {
 					long metaptr = br.ReadInt32 ();
-					short unk4 = br.ReadInt16 ();
-					Console.WriteLine(unk4);
-					short unk5 = br.ReadInt16 ();
+					short width = br.ReadInt16 ();
+					Console.WriteLine(width);
+					short height = br.ReadInt16 ();
 					//index from bitmaps.map
 					short bitmapIndex = br.ReadInt16();
 					short unic = br.ReadInt16 ();
@@ -164,7 +164,7 @@ public class MainController : NSObject
 					
 					BinaryWriter bw = new BinaryWriter(new System.IO.FileStream("/Applications/Halo/Maps/bitmaps.map", FileMode.Open, FileAccess.ReadWrite), new System.Text.ASCIIEncoding());
 					bw.BaseStream.Seek(rawptr, 0);
-					byte[] newChunk = RunSwizzle(bChunk, unk4, unk5, -1, 16, SwizzleType.DeSwizzle);
+					byte[] newChunk = RunSwizzle(bChunk, width, height, -1, 16, SwizzleType.DeSwizzle);
 					writeActualBytes(bw, newChunk);
                     bw.Flush();
 					bw.Close();
