@@ -109,10 +109,10 @@ public class MainController : NSObject
 
 					// These reads only move br past the rest of the entry. Without them the next
 					// pass would start mid-entry.
-					long weguhuehu = br.ReadInt32 ();
-					long trns = br.ReadInt32 ();
-					long cdf = br.ReadInt32 ();
-					long cdfsd = br.ReadInt32 ();
+					br.ReadInt32 ();
+					br.ReadInt32 ();
+					br.ReadInt32 ();
+					br.ReadInt32 ();
 				}
 				if (myMap.fs == null)
 					br.Close();
@@ -169,10 +169,10 @@ public class MainController : NSObject
                     bw.Flush();
 					bw.Close();
 
-					long weguhuehu = br.ReadInt32 ();
-					long trns = br.ReadInt32 ();
-					long cdf = br.ReadInt32 ();
-					long cdfsd = br.ReadInt32 ();
+					br.ReadInt32 ();
+					br.ReadInt32 ();
+					br.ReadInt32 ();
+					br.ReadInt32 ();
 				}
 				if (myMap.fs == null)
 					br.Close();
@@ -273,7 +273,6 @@ public class MainController : NSObject
 		if (result != 1) return;
 		string pathToFolder = myPanel.filename;
 		
-		long bspMagic = 0;
 		long bspStart = 0;
 		long mapbspSize = 0;
 		
@@ -287,7 +286,6 @@ public class MainController : NSObject
 				for (var x = 0; x < myMap.indexheader.tagcount; x++) {
 					STRUCT_INDEX_ITEM t = myMap.tags[x];
 					if (new string(t.tagclass, 0, 4) == "rncs") {
-						long bspTagLoc = t.offset;
 						// extraPtr is the end of that entry's metadata. The three values start 32
 						// bytes before it.
 						long extraPtr = t.offset + t.metasize; 

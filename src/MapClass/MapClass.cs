@@ -179,7 +179,6 @@ class STRUCT_INDEX_ITEM : IComparable
 		// The position is saved so that reading the name doesn't break the record walk.
 		long cachedSeek = stream.Seek(0, SeekOrigin.Current);
 		stream.Seek(stringoffset, 0);
-		long sum = 0;
 		var b = new StringBuilder();
 		// The name runs to the first zero char.
 		while (reader.PeekChar() != 0)
