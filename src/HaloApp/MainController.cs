@@ -59,7 +59,7 @@ public class MainController : NSObject
 			} else {
 				br = new BinaryReader (new System.IO.FileStream(myMap.pathToFile, FileMode.Open, FileAccess.ReadWrite));
 			}
-				br.BaseStream.Seek(tag.offset, 0);
+				br.BaseStream.Seek(tag.offset, SeekOrigin.Begin);
 				// Moves 96 bytes (168-72) further into the entry's metadata, where the image count
 				// and the image array pointer sit.
 				br.BaseStream.Seek(168-72, SeekOrigin.Current);
@@ -67,7 +67,7 @@ public class MainController : NSObject
 				long offset = br.ReadInt32 ();
 				// The array pointer is shifted by magic. Subtracting magic gives the file
 				// position.
-				br.BaseStream.Seek(offset-myMap.magic, 0);
+				br.BaseStream.Seek(offset-myMap.magic, SeekOrigin.Begin);
 				// Each pass consumes one 48-byte entry: 32 bytes up to rawsize, plus four trailing
 				// ints.
 				for (int x = 0; x<imagecount; x++) {
@@ -90,7 +90,7 @@ public class MainController : NSObject
 					
 					BinaryReader br0 = new BinaryReader(new System.IO.FileStream("/Applications/Halo/Maps/bitmaps.map", FileMode.Open, FileAccess.ReadWrite));
 					// rawptr and rawsize locate this image's pixels in the shared archive.
-					br0.BaseStream.Seek(rawptr, 0);
+					br0.BaseStream.Seek(rawptr, SeekOrigin.Begin);
 					byte[] bChunk = this.fillActualBytes(br0, rawsize);
 					//swizzle!
 					br0.BaseStream.Flush();
@@ -99,7 +99,7 @@ public class MainController : NSObject
 					// The chunk is read whole and its reader closed before the archive is reopened
 					// for writing at the same rawptr.
 					BinaryWriter bw = new BinaryWriter(new System.IO.FileStream("/Applications/Halo/Maps/bitmaps.map", FileMode.Open, FileAccess.ReadWrite), new System.Text.ASCIIEncoding());
-					bw.BaseStream.Seek(rawptr, 0);
+					bw.BaseStream.Seek(rawptr, SeekOrigin.Begin);
 					// The image is taken at 16 bits per pixel. The result is as long as bChunk, so
 					// exactly rawsize bytes are overwritten.
 					byte[] newChunk = RunSwizzle(bChunk, width, height, -1, 16, SwizzleType.Swizzle);
@@ -132,11 +132,11 @@ public class MainController : NSObject
 			} else {
 				br = new BinaryReader (new System.IO.FileStream(myMap.pathToFile, FileMode.Open, FileAccess.ReadWrite));
 			}
-				br.BaseStream.Seek(tag.offset, 0);
+				br.BaseStream.Seek(tag.offset, SeekOrigin.Begin);
 				br.BaseStream.Seek(168-72, SeekOrigin.Current);
 				long imagecount = br.ReadInt32 ();
 				long offset = br.ReadInt32 ();
-				br.BaseStream.Seek(offset-myMap.magic, 0);
+				br.BaseStream.Seek(offset-myMap.magic, SeekOrigin.Begin);
 				for (int x = 0; x<imagecount; x++) {
 					long metaptr = br.ReadInt32 ();
 					short width = br.ReadInt16 ();
@@ -156,14 +156,14 @@ public class MainController : NSObject
 					//extract the raw pixel stuff and replace it with the new ordered stuff
 					
 					BinaryReader br0 = new BinaryReader(new System.IO.FileStream("/Applications/Halo/Maps/bitmaps.map", FileMode.Open, FileAccess.ReadWrite));
-					br0.BaseStream.Seek(rawptr, 0);
+					br0.BaseStream.Seek(rawptr, SeekOrigin.Begin);
 					byte[] bChunk = this.fillActualBytes(br0, rawsize);
 					//swizzle!
 					br0.BaseStream.Flush();
 					br0.Close();
 					
 					BinaryWriter bw = new BinaryWriter(new System.IO.FileStream("/Applications/Halo/Maps/bitmaps.map", FileMode.Open, FileAccess.ReadWrite), new System.Text.ASCIIEncoding());
-					bw.BaseStream.Seek(rawptr, 0);
+					bw.BaseStream.Seek(rawptr, SeekOrigin.Begin);
 					byte[] newChunk = RunSwizzle(bChunk, width, height, -1, 16, SwizzleType.DeSwizzle);
 					writeActualBytes(bw, newChunk);
                     bw.Flush();

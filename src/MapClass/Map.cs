@@ -42,7 +42,7 @@ class Map
 		header = new FILE_HEADER(fs, reader);
 		// The console build (Version 5) has no ModelRawDataSize in its index header.
 		pc = header.Version != 5;
-		fs.Seek(header.TagIndexOffset, 0);
+		fs.Seek(header.TagIndexOffset, SeekOrigin.Begin);
 		indexheader = new INDEX_HEADER(fs, reader, pc);
 		magic = indexheader.index_magic - entriesStart();
 		var read = new STRUCT_INDEX_ITEM[indexheader.tagcount];
@@ -91,7 +91,7 @@ class Map
 
 	public void GetInts(long offset, int count, ref long[] ints, BinaryReader reader)
 	{
-		reader.BaseStream.Seek(offset, 0);
+		reader.BaseStream.Seek(offset, SeekOrigin.Begin);
 		for (int i = 0; i < count; i++)
 			ints[i] = reader.ReadInt32();
 	}
@@ -105,7 +105,7 @@ class Map
 		done ??= new HashSet<STRUCT_INDEX_ITEM> { tag };
 		byte[] meta = new byte[mapbspSize != 0 ? mapbspSize : tag.metasize];
 		using (fs = new FileStream(pathToFile, FileMode.Open, FileAccess.Read)) {
-			fs.Seek(mapbspSize != 0 ? bspStart : tag.offset, 0);
+			fs.Seek(mapbspSize != 0 ? bspStart : tag.offset, SeekOrigin.Begin);
 			fs.ReadExactly(meta);
 		}
 		fs = null;
@@ -144,7 +144,7 @@ class Map
 			return;
 		}
 		using (fs = new FileStream(pathToFile, FileMode.Open, FileAccess.Write)) {
-			fs.Seek(tag.offset + offset, 0);
+			fs.Seek(tag.offset + offset, SeekOrigin.Begin);
 			fs.Write(meta);
 		}
 		fs = null;
@@ -220,9 +220,9 @@ class Map
 			header.decomp_len = fs.Length;
 			indexheader.tagcount += added.Count;
 			indexheader.index_magic -= shift;
-			fs.Seek(0, 0);
+			fs.Seek(0, SeekOrigin.Begin);
 			header.WriteStruct(writer);
-			fs.Seek(header.TagIndexOffset, 0);
+			fs.Seek(header.TagIndexOffset, SeekOrigin.Begin);
 			indexheader.WriteStruct(writer, pc);
 			writer.Flush();
 		}

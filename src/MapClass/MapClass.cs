@@ -35,7 +35,7 @@ class FILE_HEADER
 	/// </summary>
 	public FILE_HEADER (FileStream stream, BinaryReader reader)
 	{
-		stream.Seek(0, 0);
+		stream.Seek(0, SeekOrigin.Begin);
 		id = reader.ReadInt32();
 		Version = reader.ReadInt32();
 		decomp_len = reader.ReadInt32();
@@ -178,13 +178,13 @@ class STRUCT_INDEX_ITEM : IComparable
 		stringoffset = reader.ReadInt32 () - magic; 
 		// The position is saved so that reading the name doesn't break the record walk.
 		long cachedSeek = stream.Seek(0, SeekOrigin.Current);
-		stream.Seek(stringoffset, 0);
+		stream.Seek(stringoffset, SeekOrigin.Begin);
 		var b = new StringBuilder();
 		// The name runs to the first zero char.
 		while (reader.PeekChar() != 0)
 				b.Append(reader.ReadChar());
 		name = b.ToString();
-		stream.Seek(cachedSeek, 0);
+		stream.Seek(cachedSeek, SeekOrigin.Begin);
 		offset = reader.ReadInt32();
 		// Only a value past the current position is taken as shifted. Smaller values are kept as
 		// they are.
