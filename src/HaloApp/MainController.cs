@@ -316,7 +316,7 @@ public class MainController : NSObject
 		NSOpenPanel myPanel = NSOpenPanel.OpenPanel;
 		
 		// Only .meta files can be chosen.
-		NSArray fileTypes = (NSArray)NSArray.ArrayWithObject(new NSString("meta"));
+		NSArray fileTypes = NSArray.ArrayWithObject(new NSString("meta"));
 		
 		int result = myPanel.runModalForTypes(fileTypes);
 		if (result != 1) return;
@@ -331,7 +331,7 @@ public class MainController : NSObject
 	{
 		NSOpenPanel myPanel = NSOpenPanel.OpenPanel;
 		
-		NSArray fileTypes = (NSArray)NSArray.ArrayWithObject(new NSString("map"));
+		NSArray fileTypes = NSArray.ArrayWithObject(new NSString("map"));
 		
 		int result = myPanel.runModalForTypes(fileTypes);
 		if (result != 1) return;
@@ -386,7 +386,7 @@ public class MainController : NSObject
 		if (item is Tag)
 		{
 			currentTag = (Tag)item;
-			_metaSizeField.stringValue = "Meta Size: " + (int)currentTag.tag.metasize;
+			_metaSizeField.stringValue = "Meta Size: " + currentTag.tag.metasize;
 		}
 		
 		return true;
@@ -430,7 +430,7 @@ public class MainController : NSObject
 		if (tagClass != null)
 			return tagClass.tagAtIndex(index);
 		else
-			return (TagClass)tagClasses[tagClassArray[index]];
+			return tagClasses[tagClassArray[index]];
 	}
 	
 	[Export ("outlineView:objectValueForTableColumn:byItem:")]
